@@ -59,8 +59,14 @@ namespace UpdateMaxMindGeoIpFile
             catch (Exception e)
             {
                 // Any failure, including a config value that is missing, is reported by email when
-                // that is enabled, then printed.
-                SendEmail("MaxMind GeoIP.dat file update failed: " + e.Message);
+                // that is enabled, then printed; a mail that can't be sent is skipped.
+                try
+                {
+                    SendEmail("MaxMind GeoIP.dat file update failed: " + e.Message);
+                }
+                catch
+                {
+                }
                 Console.WriteLine("MaxMind GeoIP.dat file update failed: " + e.Message);
                 return;
             }
