@@ -114,14 +114,14 @@ namespace UpdateMaxMindGeoIpFile
         {
             FileStream file = File.OpenRead(fileName);
             MD5 md5 = new MD5CryptoServiceProvider();
-            byte[] retVal = md5.ComputeHash(file);
+            byte[] hash = md5.ComputeHash(file);
             file.Close();
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < retVal.Length; i++)
+            for (int i = 0; i < hash.Length; i++)
             {
                 // Each byte becomes two lowercase hex digits, so the 16-byte MD5 gives a
                 // 32-character string.
-                sb.Append(retVal[i].ToString("x2"));
+                sb.Append(hash[i].ToString("x2"));
             }
             return sb.ToString();
         }
